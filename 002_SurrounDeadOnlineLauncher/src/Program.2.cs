@@ -726,9 +726,9 @@ namespace SurrounDeadOnlineLauncher
                     throw new System.IO.InvalidDataException("Unsafe release manifest path: " + relative);
 
                 string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(ReleaseRoot, relative));
-                // The trailing backslash keeps a sibling folder whose name merely starts with the
+                // The trailing separator keeps a sibling folder whose name merely starts with the
                 // release folder name from passing the prefix test.
-                string rootFull = System.IO.Path.GetFullPath(ReleaseRoot).TrimEnd('\\') + "\\";
+                string rootFull = System.IO.Path.GetFullPath(ReleaseRoot).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
                 if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
                     throw new System.IO.InvalidDataException("Release manifest path escaped the release folder: " + relative);
                 if (!System.IO.File.Exists(full))

@@ -1,0 +1,1 @@
+-- Placeholder for the online mod script (not in this repository); the installer fills in __DATA_PATH__ and __WIN64_PATH__.

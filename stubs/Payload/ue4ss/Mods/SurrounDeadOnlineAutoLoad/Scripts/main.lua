@@ -1,0 +1,1 @@
+-- Placeholder for the automatic-load mod script (not in this repository).
