@@ -6,7 +6,7 @@ namespace SurrounDeadOnlineLauncher
     public sealed class MainForm : Form
     {
         private const string Version = "0.7.1-disconnect-cleanup";
-        private const string ServerUrl = "http://203.0.113.10:27880";
+        private static readonly string ServerUrl = Environment.GetEnvironmentVariable("LAUNCHER_SERVER_URL") ?? "http://203.0.113.10:27880";
         private const string SteamAppId = "1645820";
         private const uint KeyEventKeyUp = 0x0002;
         private const uint WindowKeyDown = 0x0100;
