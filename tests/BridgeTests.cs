@@ -8,12 +8,13 @@ namespace SurrounDeadOnline.Tests
 {
     public class BridgeTests
     {
-        private readonly string root = Harness.Reset();
+        private readonly string root = Harness.Folder();
         private string Heartbeat { get { return Path.Combine(root, "game_heartbeat.txt"); } }
         private string State { get { return Path.Combine(root, "local_state.tsv"); } }
 
         private Process Start()
         {
+            Harness.Reset();
             File.WriteAllText(Path.Combine(Harness.AppData, "config.json"), Harness.Json.Serialize(new Dictionary<string, object> { { "serverUrl", Harness.RelayUrl }, { "playerId", "" }, { "displayName", "" } }));
             File.WriteAllText(Heartbeat, "");
             return Harness.StartBridge(root);

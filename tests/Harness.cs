@@ -39,12 +39,16 @@ namespace SurrounDeadOnline.Tests
         }
 
         /// <summary>
-        /// Empties the data folder and gives a new empty scratch folder.
+        /// Empties the data folder.
         /// </summary>
-        public static string Reset()
+        public static void Reset()
         {
             if (Directory.Exists(Data)) Directory.Delete(Data, true);
             Directory.CreateDirectory(AppData);
+        }
+
+        public static string Folder()
+        {
             string folder = Path.Combine(Scratch, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
@@ -57,6 +61,21 @@ namespace SurrounDeadOnline.Tests
         {
             Reset();
             return new SurrounDeadOnlineLauncher.MainForm("");
+        }
+
+        /// <summary>
+        /// A copy of the stand-in Steam folder, made with the launcher's own CopyDir, with
+        /// SteamPath in the registry pointing at steamRoot, or else at the copy.
+        /// </summary>
+        public static string SteamCopy(object form, string steamRoot = null)
+        {
+            string repo = Release;
+            while (!Directory.Exists(Path.Combine(repo, "stubs"))) repo = Path.GetDirectoryName(repo);
+            string steam = Path.Combine(Folder(), "Steam");
+            Call(form, "CopyDir", Path.Combine(repo, "stubs", "Steam"), steam);
+            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam"))
+                key.SetValue("SteamPath", steamRoot ?? steam);
+            return steam;
         }
 
         public static object Call(object target, string method, params object[] args)

@@ -62,8 +62,8 @@ namespace SurrounDeadOnlineLauncher
             config = LoadConfig();
             Text = "SurrounDead Online";
             Width = 820;
-            Height = 555;
-            MinimumSize = new System.Drawing.Size(760, 520);
+            Height = 660;
+            MinimumSize = new System.Drawing.Size(760, 625);
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = System.Drawing.Color.FromArgb(14, 17, 21);
             ForeColor = System.Drawing.Color.White;
@@ -98,6 +98,9 @@ namespace SurrounDeadOnlineLauncher
 
             Panel body = new Panel { Dock = DockStyle.Fill };
             Controls.Add(body);
+            // WinForms docks the last-added control first, so the body is brought to the front to
+            // be docked last and fill only the space below the header.
+            body.BringToFront();
 
             Label nameLabel = new Label { Text = "DISPLAY NAME", AutoSize = true, Location = new System.Drawing.Point(32, 25), ForeColor = System.Drawing.Color.Silver, Font = new System.Drawing.Font("Segoe UI", 9f, System.Drawing.FontStyle.Bold) };
             body.Controls.Add(nameLabel);
