@@ -17,7 +17,8 @@ namespace SurrounDeadOnline.Tests
             Harness.Reset();
             File.WriteAllText(Path.Combine(Harness.AppData, "config.json"), Harness.Json.Serialize(new Dictionary<string, object> { { "serverUrl", Harness.RelayUrl }, { "playerId", "" }, { "displayName", "" } }));
             File.WriteAllText(Heartbeat, "");
-            return Harness.StartBridge(root);
+            string exe = Path.Combine(Harness.Release, "Payload", "SurrounDeadOnline", "SurrounDeadOnlineBridge.exe");
+            return Process.Start(new ProcessStartInfo(exe, "--root \"" + root + "\"") { UseShellExecute = false });
         }
 
         private void Beat()
@@ -57,7 +58,6 @@ namespace SurrounDeadOnline.Tests
             try
             {
                 string other = relay.Join("p_other", "Other");
-                File.WriteAllText(State, "1\t2\t3\t4\n");
                 bridge = Start();
                 Func<double> x = () => { var me = relay.Players(other); return me.Count == 1 ? Convert.ToDouble(me[0]["x"]) : -1; };
                 Assert.True(Harness.WaitFor(() => x() == 0, Beat));

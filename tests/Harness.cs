@@ -99,12 +99,6 @@ namespace SurrounDeadOnline.Tests
             return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
         }
 
-        public static Process StartBridge(string root)
-        {
-            string exe = Path.Combine(Release, "Payload", "SurrounDeadOnline", "SurrounDeadOnlineBridge.exe");
-            return Process.Start(new ProcessStartInfo(exe, "--root \"" + root + "\"") { UseShellExecute = false });
-        }
-
         /// <summary>
         /// Polls the condition every 100 ms for up to 20 s; each poll also runs the optional
         /// step, such as touching the game heartbeat.
