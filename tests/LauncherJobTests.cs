@@ -160,6 +160,9 @@ namespace SurrounDeadOnline.Tests
         {
             string win64;
             MainForm form = FormWithGameFolder(out win64);
+            // A second install, as a newer launcher makes, finds the first one's mod files in
+            // place; uninstall still has to remove them.
+            Install(form);
             string[] installed = Install(form);
             RecordInstall(form);
             Harness.Call(form, "ArmOnlineSession");

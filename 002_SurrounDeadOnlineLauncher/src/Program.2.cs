@@ -642,8 +642,9 @@ namespace SurrounDeadOnlineLauncher
                 return;
             }
             // If the runtime folder can't be written, the launcher relaunches elevated with
-            // --play-online rather than failing.
-            if (!CanWriteOnlineRuntime())
+            // --play-online rather than failing. An instance that is already elevated goes on, so
+            // a folder that stays unwritable fails the launch instead of relaunching again.
+            if (!CanWriteOnlineRuntime() && !Admin())
             {
                 Elevate("--play-online");
                 return;
@@ -792,9 +793,11 @@ namespace SurrounDeadOnlineLauncher
         {
             if (!System.IO.File.Exists(destination)) return;
             string backup = System.IO.Path.Combine(Paths.Original, relative);
-            // An existing backup is never overwritten, so Original always holds the file as it was
-            // before the first install and not an earlier mod copy.
+            // An existing backup is never overwritten, and a file that an earlier install listed
+            // as its own is a mod copy, so Original only holds files as they were before the first
+            // install.
             if (System.IO.File.Exists(backup)) return;
+            if (System.IO.File.Exists(Paths.InstalledFiles) && Array.IndexOf(System.IO.File.ReadAllLines(Paths.InstalledFiles), relative) >= 0) return;
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(backup));
             System.IO.File.Copy(destination, backup, false);
         }
@@ -1150,9 +1153,11 @@ namespace SurrounDeadOnlineLauncher
                 System.Diagnostics.Process process = null;
                 try
                 {
-                    System.Diagnostics.Process game = System.Diagnostics.Process.GetProcessById(gameProcessId);
-                    // Stops if the game exited between launch and this task running.
-                    if (game.HasExited) throw new InvalidOperationException("SurrounDead exited before the bridge started.");
+                    using (System.Diagnostics.Process game = System.Diagnostics.Process.GetProcessById(gameProcessId))
+                    {
+                        // Stops if the game exited between launch and this task running.
+                        if (game.HasExited) throw new InvalidOperationException("SurrounDead exited before the bridge started.");
+                    }
 
                     System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo();
                     info.FileName = bridgeExe;
