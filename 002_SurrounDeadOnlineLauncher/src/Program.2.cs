@@ -757,13 +757,15 @@ namespace SurrounDeadOnlineLauncher
             VerifyReleasePayload();
             string source = PayloadRoot;
             System.Collections.Generic.List<string> installed = new System.Collections.Generic.List<string>();
+            // The previous install's list is read once, before this install writes its own.
+            string[] previous = System.IO.File.Exists(Paths.InstalledFiles) ? System.IO.File.ReadAllLines(Paths.InstalledFiles) : new string[0];
             foreach (string file in System.IO.Directory.GetFiles(source, "*", System.IO.SearchOption.AllDirectories))
             {
                 // The path is taken relative to Payload so the same layout is copied under Win64.
                 string relative = file.Substring(source.Length).TrimStart('\\', '/');
                 string destination = System.IO.Path.Combine(win64, relative);
                 // The backup has to be taken before the copy overwrites the destination.
-                BackupOriginal(relative, destination);
+                BackupOriginal(relative, destination, previous);
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(destination));
                 System.IO.File.Copy(file, destination, true);
                 // Fills the data and Win64 path placeholders in text files after copying. Other
@@ -789,7 +791,7 @@ namespace SurrounDeadOnlineLauncher
             Log.Write("Installed " + installed.Count + " transparent release files to " + win64);
         }
 
-        private void BackupOriginal(string relative, string destination)
+        private void BackupOriginal(string relative, string destination, string[] previous)
         {
             if (!System.IO.File.Exists(destination)) return;
             string backup = System.IO.Path.Combine(Paths.Original, relative);
@@ -797,7 +799,7 @@ namespace SurrounDeadOnlineLauncher
             // as its own is a mod copy, so Original only holds files as they were before the first
             // install.
             if (System.IO.File.Exists(backup)) return;
-            if (System.IO.File.Exists(Paths.InstalledFiles) && Array.IndexOf(System.IO.File.ReadAllLines(Paths.InstalledFiles), relative) >= 0) return;
+            if (Array.IndexOf(previous, relative) >= 0) return;
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(backup));
             System.IO.File.Copy(destination, backup, false);
         }
