@@ -17,4 +17,4 @@ mono "$repo/stubs/RelayServer/bin/Debug/net48/RelayServer.exe" --port "$port" &
 relay=$!
 trap 'kill $relay' EXIT
 cd "$HOME"
-MONO_IOMAP=all LAUNCHER_SERVER_URL="http://127.0.0.1:$port" xvfb-run -a -s "-screen 0 1024x768x24" mono "$repo/002_SurrounDeadOnlineLauncher/bin/Debug/net48/SurrounDeadOnlineLauncher.exe" "$@"
+MONO_IOMAP=all LAUNCHER_SERVER_URL="http://127.0.0.1:$port" xvfb-run -a -s "-screen 0 1024x768x24" mono "$repo/SurrounDeadOnlineLauncher/bin/Debug/net48/SurrounDeadOnlineLauncher.exe" "$@"
