@@ -358,17 +358,17 @@ namespace SurrounDeadOnlineBridge
                 IEnumerable players = playersObj as IEnumerable;
                 if (players != null)
                 {
-                foreach (object item in players)
-                {
-                    Dictionary<string, object> p = item as Dictionary<string, object>;
-                    if (p == null) continue;
-                    // Tabs and line breaks in the name are replaced with spaces, because they
-                    // would break the tab-separated, one-player-per-line format.
-                    string name = GetString(p, "displayName").Replace("\r", " ").Replace("\n", " ").Replace("\t", " ");
-                    lines.Add(string.Join("\t", new[] {
-                        GetString(p, "playerId"), name, GetString(p, "x"), GetString(p, "y"), GetString(p, "z"), GetString(p, "yaw"), GetString(p, "map")
-                    }));
-                }
+                    foreach (object item in players)
+                    {
+                        Dictionary<string, object> p = item as Dictionary<string, object>;
+                        if (p == null) continue;
+                        // Tabs and line breaks in the name are replaced with spaces, because they
+                        // would break the tab-separated, one-player-per-line format.
+                        string name = GetString(p, "displayName").Replace("\r", " ").Replace("\n", " ").Replace("\t", " ");
+                        lines.Add(string.Join("\t", new[] {
+                            GetString(p, "playerId"), name, GetString(p, "x"), GetString(p, "y"), GetString(p, "z"), GetString(p, "yaw"), GetString(p, "map")
+                        }));
+                    }
                 }
             }
             AtomicWriteAllLines(remotePath, lines.ToArray());
@@ -437,8 +437,8 @@ namespace SurrounDeadOnlineBridge
             File.WriteAllLines(tmp, lines, new UTF8Encoding(false));
             if (File.Exists(path))
             {
-            try
-            {
+                try
+                {
                     // File.Replace swaps the files in one step instead of
                     // deleting the destination before moving the new one in.
                     string old = path + ".old";
