@@ -136,7 +136,7 @@ namespace SurrounDeadOnlineLauncher
             uninstallButton = MakeButton("UNINSTALL MOD", 198, 405, 160, 40, System.Drawing.Color.FromArgb(45, 51, 61));
             uninstallButton.Click += async (s, e) => await AskUninstallAsync();
             body.Controls.Add(uninstallButton);
-            body.Controls.Add(new Label { Text = "Requires a legitimate Steam copy · Launcher v0.7.1-disconnect-cleanup", Location = new System.Drawing.Point(385, 415), Size = new System.Drawing.Size(367, 25), TextAlign = System.Drawing.ContentAlignment.MiddleRight, ForeColor = System.Drawing.Color.Gray });
+            body.Controls.Add(new Label { Text = "Requires a legitimate Steam copy · Launcher v" + Version, Location = new System.Drawing.Point(385, 415), Size = new System.Drawing.Size(367, 25), TextAlign = System.Drawing.ContentAlignment.MiddleRight, ForeColor = System.Drawing.Color.Gray });
         }
 
         private Button MakeButton(string text, int x, int y, int w, int h, System.Drawing.Color color)
@@ -227,17 +227,17 @@ namespace SurrounDeadOnlineLauncher
             values["serverProfiles"] = false;
             values["saveMode"] = "local-game-save";
             values["launcherVersion"] = Version;
-            string command = json.Serialize(values);
-            System.IO.File.WriteAllText(Paths.BridgeConfig, command, new System.Text.UTF8Encoding(false));
+            string configJson = json.Serialize(values);
+            System.IO.File.WriteAllText(Paths.BridgeConfig, configJson, new System.Text.UTF8Encoding(false));
             // The copy inside the game folder is written only when the game path is known. If it
             // fails, that is logged and the launcher copy is kept.
             if (!string.IsNullOrWhiteSpace(win64))
             {
                 try
                 {
-                    string f = System.IO.Path.Combine(win64, "SurrounDeadOnline");
-                    System.IO.Directory.CreateDirectory(f);
-                    System.IO.File.WriteAllText(System.IO.Path.Combine(f, "config.json"), command, new System.Text.UTF8Encoding(false));
+                    string folder = System.IO.Path.Combine(win64, "SurrounDeadOnline");
+                    System.IO.Directory.CreateDirectory(folder);
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "config.json"), configJson, new System.Text.UTF8Encoding(false));
                 }
                 catch (Exception ex) { Log.Write("Runtime config compatibility copy skipped: " + ex.Message); }
             }
@@ -945,9 +945,6 @@ namespace SurrounDeadOnlineLauncher
         {
             System.Threading.Tasks.Task.Run(delegate
             {
-                // The delegate is built in finally, so the launcher comes back whether waiting
-                // succeeded or threw.
-                System.Windows.Forms.MethodInvoker showLauncher = null;
                 try
                 {
                     gameProcess.WaitForExit();
@@ -961,19 +958,18 @@ namespace SurrounDeadOnlineLauncher
                 {
                     try
                     {
-                        if (showLauncher == null)
+                        // The delegate is built in finally, so the launcher comes back whether
+                        // waiting succeeded or threw.
+                        System.Windows.Forms.MethodInvoker showLauncher = delegate
                         {
-                            showLauncher = delegate
-                            {
-                                activeGameProcess = null;
-                                ShowInTaskbar = true;
-                                WindowState = FormWindowState.Normal;
-                                Activate();
-                                stateLabel.Text = "Game closed. Your local SurrounDead save will be used next launch.";
-                                stateLabel.ForeColor = System.Drawing.Color.Gainsboro;
-                                UpdateUi();
-                            };
-                        }
+                            activeGameProcess = null;
+                            ShowInTaskbar = true;
+                            WindowState = FormWindowState.Normal;
+                            Activate();
+                            stateLabel.Text = "Game closed. Your local SurrounDead save will be used next launch.";
+                            stateLabel.ForeColor = System.Drawing.Color.Gainsboro;
+                            UpdateUi();
+                        };
                         // Hands the UI updates to the form's thread. If the form is already
                         // closed, BeginInvoke throws and the error is ignored.
                         BeginInvoke(showLauncher);
